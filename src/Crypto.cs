@@ -264,8 +264,8 @@ namespace SSLGateNet
         string tmpFile = Path.GetTempFileName();
         using( FileStream l = File.Create( tmpFile ) )
           using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
-            SignedLargeCms signedCms = new SignedLargeCms();
-            signedCms.EncodeAndSign( certificate, false, r, l );
+            SignedLargeCms signedLargeCms = new SignedLargeCms();
+            signedLargeCms.EncodeAndSign( certificate, false, r, l );
           }
         
         return new MemoryOrFile( tmpFile );
@@ -285,9 +285,9 @@ namespace SSLGateNet
         string tmpFile = Path.GetTempFileName();
         using( FileStream decrypt = File.Create( tmpFile ) )
           using( FileStream encrypt = (FileStream)memoryOrFile.GetStream() ){
-            SignedLargeCms signedCms = new SignedLargeCms();
-            signedCms.Decode( null, encrypt, decrypt );
-            signedCms.CheckSignature();
+            SignedLargeCms signedLargeCms = new SignedLargeCms();
+            signedLargeCms.Decode( null, encrypt, decrypt );
+            signedLargeCms.CheckSignature();
           }
         return new MemoryOrFile( tmpFile );
       }
@@ -304,8 +304,8 @@ namespace SSLGateNet
         string tmpFile = Path.GetTempFileName();
         using( FileStream l = File.Create( tmpFile ) )
           using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
-            SignedLargeCms signedCms = new SignedLargeCms();
-            signedCms.EncodeAndSign( certificate, true, r, l );
+            SignedLargeCms signedLargeCms = new SignedLargeCms();
+            signedLargeCms.EncodeAndSign( certificate, true, r, l );
           }
         
         return new MemoryOrFile( tmpFile );
