@@ -416,12 +416,14 @@ namespace SSLGateNet
 
       bool sucsess = false;
       CryptographicException lastException = null;
+      X509Store store = new X509Store( StoreName.My, StoreLocation.LocalMachine );
+      store.Open( OpenFlags.OpenExistingOnly );
       System.Console.WriteLine( "Found {0} recipients.", envelopedCms.RecipientInfos.Count );
       for( int i = 0; i < envelopedCms.RecipientInfos.Count; i++ ){
         try{
           RecipientInfo recipient = envelopedCms.RecipientInfos[i];
           PrintRecipientInfo( recipient, i );
-          envelopedCms.Decrypt( recipient );
+          envelopedCms.Decrypt( recipient, store.Certificates );
           Console.WriteLine( "Done" );
           sucsess = true;
           break;
@@ -431,6 +433,7 @@ namespace SSLGateNet
           System.Console.WriteLine( "CryptographicException: " + ex );
         }
       }
+      store.Close();
       if( !sucsess && lastException != null ){
         throw lastException;
       }

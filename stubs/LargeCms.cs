@@ -32,11 +32,12 @@ namespace LargeCMS
             }
         }
 
-        public void Decode(Stream signature, Stream data, Stream output)
+        // message is a CMS SignedData; detachedContent is the content of a detached one, else null.
+        public void Decode(Stream detachedContent, Stream message, Stream output)
         {
-            CmsSignedDataParser parser = signature == null
-                ? new CmsSignedDataParser(data)
-                : new CmsSignedDataParser(new CmsTypedStream(data), signature);
+            CmsSignedDataParser parser = detachedContent == null
+                ? new CmsSignedDataParser(message)
+                : new CmsSignedDataParser(new CmsTypedStream(detachedContent), message);
             CmsTypedStream content = parser.GetSignedContent();
             if (output != null)
             {
