@@ -86,19 +86,25 @@ namespace SSLGateNet.Tests
 
         protected static string ReadReply(Stream stream, out byte[] result, bool longTypes = false)
         {
+            result = null;
+            string error = ReadError(stream);
+            if (error == null)
+            {
+                DataInputStream input = new DataInputStream(stream);
+                result = new byte[longTypes ? input.ReadLong() : input.ReadInt()];
+                input.ReadFully(result);
+            }
+            return error;
+        }
+
+        // Reads byte 1 and the error length: null for 0, else the error text.
+        protected static string ReadError(Stream stream)
+        {
             DataInputStream input = new DataInputStream(stream);
             Assert.Equal(1, input.ReadByte());
-            int errorLength = input.ReadInt();
-            if (errorLength != 0)
-            {
-                byte[] error = new byte[errorLength];
-                input.ReadFully(error);
-                result = null;
-                return Encoding.GetEncoding("windows-1251").GetString(error);
-            }
-            result = new byte[longTypes ? input.ReadLong() : input.ReadInt()];
-            input.ReadFully(result);
-            return null;
+            byte[] error = new byte[input.ReadInt()];
+            input.ReadFully(error);
+            return error.Length == 0 ? null : Encoding.GetEncoding("windows-1251").GetString(error);
         }
 
         protected string CryptoText(int operation, string param, string data)
