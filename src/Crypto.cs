@@ -511,8 +511,7 @@ namespace SSLGateNet
           throw new XmlException( "Не удалось найти сертификат" );
         }
         byte[] rawCert = Convert.FromBase64String( element.InnerText );
-        X509Certificate2 cert = new X509Certificate2();
-        cert.Import( rawCert );
+        X509Certificate2 cert = new X509Certificate2( rawCert );
         bool signed = smevSignedXml.CheckSignature( cert.PublicKey.Key );
         Console.WriteLine( "XML подпись[{0}] " + ( signed ? "верна" : "не верна" ) + ".", i + 1 );
         result &= signed;
@@ -620,7 +619,7 @@ namespace SSLGateNet
           ref signatureElementReferenceIds
         );
 
-        httpTsaClient.SendTsaWebRequest( "http://www.cryptopro.ru/tsp/tsp.srf", hash );
+        httpTsaClient.SendTsaWebRequest( Config.GetSetting( "Config", "tsa" ) ?? "http://www.cryptopro.ru/tsp/tsp.srf", hash );
         KnownTsaResponsePkiStatus pkiStatus = httpTsaClient.ParseTsaResponse();
         if( pkiStatus != KnownTsaResponsePkiStatus.granted )
           throw new ApplicationException( "TSA timestamp request not granted: " + pkiStatus );
