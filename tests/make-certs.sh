@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Makes the test CA, its CRL and RSA certificates with openssl (once, into tests/certs), and
-# puts them into Mono's LocalMachine store: user1, user2 and gateway into My with their keys,
+# Makes the test CA, its CRL and RSA certificates with openssl (once, kept beside Mono's store so
+# that store and files stay one set), and puts them into Mono's LocalMachine store: user1, user2 and gateway into My with their keys,
 # the CA into both trust stores, the CRL into CA and Root. Needs root.
 set -euo pipefail
-dir="$(cd "$(dirname "$0")" && pwd)/certs"
+dir=/usr/share/.mono/sslgatenet-test-certs
 mkdir -p "$dir"
 cd "$dir"
 pass=test

@@ -19,7 +19,7 @@ namespace SSLGateNet.Tests
         public const string TestCa = "5A000001";
 
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
-        public static readonly string CertDir = Path.GetFullPath(Path.Combine(BaseDir, "..", "..", "..", "..", "certs"));
+        public const string CertDir = "/usr/share/.mono/sslgatenet-test-certs";
 
         private Listener _listener;
 
