@@ -75,17 +75,17 @@ namespace Microsoft.Xades
 
         internal static XmlElement CreateElement(XmlDocument document, string name, string text = null)
         {
-            XmlElement element = document.CreateElement("xades", name, XadesNamespaceUri);
-            if (text != null)
-            {
-                element.InnerText = text;
-            }
-            return element;
+            return CreateElement(document, "xades", name, XadesNamespaceUri, text);
         }
 
         internal static XmlElement CreateDsElement(XmlDocument document, string name, string text = null)
         {
-            XmlElement element = document.CreateElement("ds", name, XmlDsigNamespaceUrl);
+            return CreateElement(document, "ds", name, XmlDsigNamespaceUrl, text);
+        }
+
+        private static XmlElement CreateElement(XmlDocument document, string prefix, string name, string namespaceUri, string text)
+        {
+            XmlElement element = document.CreateElement(prefix, name, namespaceUri);
             if (text != null)
             {
                 element.InnerText = text;
