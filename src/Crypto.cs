@@ -293,7 +293,7 @@ namespace SSLGateNet
       }
       SignedCms signedCms = new SignedCms();
       signedCms.Decode( LoadToMemory( memoryOrFile ) );
-      signedCms.CheckSignature( true );
+      signedCms.CheckSignature( false );
       return new MemoryOrFile( signedCms.ContentInfo.Content );
     }
     
@@ -369,7 +369,7 @@ namespace SSLGateNet
         ContentInfo contentInfo = new ContentInfo( content );
         SignedCms signedCms = new SignedCms( contentInfo, true );
         signedCms.Decode( signature );
-        signedCms.CheckSignature( true );
+        signedCms.CheckSignature( false );
         return new MemoryOrFile( Encoding.ASCII.GetBytes( signedCms.Certificates[ 0 ].GetSerialNumberString() ) );
       }
     }
@@ -491,7 +491,7 @@ namespace SSLGateNet
       doc.Load( memoryOrFile.GetStream() );
       XmlNodeList nodeList = doc.GetElementsByTagName( "Signature", "http://www.w3.org/2000/09/xmldsig#" );
       Console.WriteLine( "Найдено:{0} подпис(ей).", nodeList.Count );
-      bool result = true;
+      bool result = nodeList.Count > 0;
       for( int i = 0; i < nodeList.Count; i++ ){
         SmevSignedXml smevSignedXml = new SmevSignedXml( doc );
         smevSignedXml.LoadXml( (XmlElement) nodeList[i] );
@@ -512,7 +512,7 @@ namespace SSLGateNet
         }
         byte[] rawCert = Convert.FromBase64String( element.InnerText );
         X509Certificate2 cert = new X509Certificate2( rawCert );
-        bool signed = smevSignedXml.CheckSignature( cert.PublicKey.Key );
+        bool signed = smevSignedXml.CheckSignature( cert, false );
         Console.WriteLine( "XML подпись[{0}] " + ( signed ? "верна" : "не верна" ) + ".", i + 1 );
         result &= signed;
       }

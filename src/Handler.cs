@@ -167,6 +167,7 @@ namespace SSLGateNet
                 byte[] bytes = Encoding.GetEncoding("windows-1251").GetBytes(errorString);
                 output.WriteInt(bytes.Length);
                 output.Write(bytes);
+                handler.Close();
             }
         }
 

@@ -41,7 +41,14 @@ namespace SSLGateNet
                     Utils.WriteToEventLog("DoAcceptTcpClientCallback client.Close(): " + f);
                 }
             }
-            listener.BeginAcceptTcpClient(DoAcceptTcpClientCallback, listener);
+            try
+            {
+                listener.BeginAcceptTcpClient(DoAcceptTcpClientCallback, listener);
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop() was called: the listener takes no more clients
+            }
         }
     }
 }

@@ -64,7 +64,12 @@ namespace LargeCMS
                 {
                     throw new CryptographicException("the signature is not valid");
                 }
-                SignerCertificates.Add(new X509Certificate2(certificate.GetEncoded()));
+                X509Certificate2 signerCertificate = new X509Certificate2(certificate.GetEncoded());
+                if (!new X509Chain().Build(signerCertificate))
+                {
+                    throw new CryptographicException("the signer's certificate is not trusted");
+                }
+                SignerCertificates.Add(signerCertificate);
             }
         }
     }

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Makes the test CA, its CRL and RSA certificates with openssl (once, kept beside Mono's store so
-# that store and files stay one set), and puts them into Mono's LocalMachine store: user1, user2 and gateway into My with their keys,
+# that store and files stay one set), and puts them into Mono's LocalMachine store: user1, user2, gateway and untrusted into My with their keys,
 # the CA into both trust stores, the CRL into CA and Root. Needs root.
 set -euo pipefail
 dir=/usr/share/.mono/sslgatenet-test-certs
@@ -72,7 +72,7 @@ fi
 store=/usr/share/.mono/certs
 mkdir -p "$store/My"
 [ -e "$store/MY" ] || ln -s My "$store/MY"
-for user in user1 user2 gateway; do
+for user in user1 user2 gateway untrusted; do
   certmgr -add -c -m My "$user.crt" >/dev/null
   certmgr -importKey -c -m -p $pass My "$user.pfx" >/dev/null
 done

@@ -89,6 +89,8 @@ namespace SSLGateNet.Tests
             byte[] signature = Call(7, User1, data, large);
             data[10] ^= 1;
             Assert.NotNull(Crypto(8, "", DetachedRequest(data, signature, large), out _, large));
+            Assert.NotNull(Crypto(4, "", Call(3, Untrusted, data, large), out _, large));
+            Assert.NotNull(Crypto(8, "", DetachedRequest(data, Call(7, Untrusted, data, large), large), out _, large));
 
             Assert.Contains("Certificate is not found: DEADBEEF", Crypto(3, "DEAD BEEF", data, out _, large));
             Assert.Contains("two certificate numbers", Crypto(5, User1, data, out _, large));

@@ -17,6 +17,7 @@ namespace SSLGateNet.Tests
         public const string User2 = "5A000012";
         public const string GatewayCertificate = "5A000013";
         public const string TestCa = "5A000001";
+        public const string Untrusted = "5A000099";
 
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
         public const string CertDir = "/usr/share/.mono/sslgatenet-test-certs";

@@ -48,6 +48,8 @@ namespace SSLGateNet.Tests
             Assert.Equal(System.Convert.ToBase64String(LoadCertificate("user1").RawData), document.GetElementsByTagName("wsse:BinarySecurityToken")[0].InnerText);
             Assert.Equal("\0", CryptoText(12, "", signed));
             Assert.Equal("\u0001", CryptoText(12, "", signed.Replace("100.00", "900.00")));
+            Assert.Equal("\u0001", CryptoText(12, "", CryptoText(11, Untrusted, Smev)));
+            Assert.Equal("\u0001", CryptoText(12, "", "<Unsigned/>"));
         }
 
         [Fact]
