@@ -150,7 +150,8 @@ namespace SSLGateNet
       try{
         Console.WriteLine( cmd + " " + args );
         using( Process p = System.Diagnostics.Process.Start( psi ) ){
-          p?.WaitForExit( timeout );
+          if( p != null && !p.WaitForExit( timeout ) )
+            p.Kill();
           if( p != null ) return p.ExitCode;
         }
       }
@@ -456,7 +457,8 @@ namespace SSLGateNet
       X509Certificate2 certificate = FindCertificate( certificateNumber );
       
       XmlDocument doc = new XmlDocument{PreserveWhitespace = false};
-      doc.Load( new XmlTextReader( memoryOrFile.GetStream() ) );
+      using( Stream stream = memoryOrFile.GetStream() )
+        doc.Load( new XmlTextReader( stream ) );
 
       Reference reference = new Reference{ Uri = "#body", DigestMethod = "http://www.w3.org/2001/04/xmldsig-more#gostr3411" };
       reference.AddTransform( new XmlDsigEnvelopedSignatureTransform() );
@@ -488,7 +490,8 @@ namespace SSLGateNet
     
     private static MemoryOrFile SmevVerify( MemoryOrFile memoryOrFile ){
       XmlDocument doc = new XmlDocument{PreserveWhitespace = true};
-      doc.Load( memoryOrFile.GetStream() );
+      using( Stream stream = memoryOrFile.GetStream() )
+        doc.Load( stream );
       XmlNodeList nodeList = doc.GetElementsByTagName( "Signature", "http://www.w3.org/2000/09/xmldsig#" );
       Console.WriteLine( "Найдено:{0} подпис(ей).", nodeList.Count );
       bool result = nodeList.Count > 0;
@@ -523,7 +526,8 @@ namespace SSLGateNet
       X509Certificate2 certificate = FindCertificate( certificateNumber );
       
       XmlDocument doc = new XmlDocument{PreserveWhitespace = false};
-      doc.Load( new XmlTextReader( memoryOrFile.GetStream() ) );
+      using( Stream stream = memoryOrFile.GetStream() )
+        doc.Load( new XmlTextReader( stream ) );
       
       SignedXml signedXml = new SignedXml( doc ){ SigningKey = certificate.PrivateKey };
       
@@ -558,7 +562,8 @@ namespace SSLGateNet
       X509Certificate2 certificate = FindCertificate( certificateNumber );
       
       XmlDocument doc = new XmlDocument{PreserveWhitespace = false};
-      doc.Load( new XmlTextReader( memoryOrFile.GetStream() ) );
+      using( Stream stream = memoryOrFile.GetStream() )
+        doc.Load( new XmlTextReader( stream ) );
       
       XmlNode node = doc.ChildNodes[1];
       XmlAttribute idAtt = node.Attributes?[ "Id" ];
