@@ -82,7 +82,10 @@ namespace SSLGateNet.Tests
                 output.WriteInt(data.Length);
             }
             output.Write(data);
-            return ReadReply(stream, out result, longTypes);
+            string error = ReadReply(stream, out result, longTypes);
+            // the gateway closes the connection once it has let go of its temporary files, which the next call may reuse
+            AssertClosed(stream);
+            return error;
         }
 
         protected static string ReadReply(Stream stream, out byte[] result, bool longTypes = false)
