@@ -118,13 +118,15 @@ namespace SSLGateNet.Tests
             return Encoding.UTF8.GetString(result);
         }
 
+        // The gateway has closed the connection, gracefully or by a reset, within 5 s (a timeout is WouldBlock on Mono).
         protected static void AssertClosed(Stream stream)
         {
+            stream.ReadTimeout = 5000;
             try
             {
                 Assert.Equal(0, stream.Read(new byte[1], 0, 1));
             }
-            catch (IOException)
+            catch (IOException e) when (!(e.InnerException is SocketException s && (s.SocketErrorCode == SocketError.TimedOut || s.SocketErrorCode == SocketError.WouldBlock)))
             {
             }
         }

@@ -108,8 +108,7 @@ namespace SSLGateNet.Tests
                 string error = ReadError(stream);
                 if (error != null)
                 {
-                    stream.ReadTimeout = 5000;
-                    Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+                    AssertClosed(stream);
                     return error;
                 }
                 byte[] ping = Encoding.ASCII.GetBytes("ping");
