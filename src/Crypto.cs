@@ -18,36 +18,36 @@ using Microsoft.Xades.Test;
 namespace SSLGateNet
 {
   static class Crypto{
-    public static MemoryOrFile Process( int operation, MemoryOrFile memoryOrFile, string param1, bool longTypes ){
+    public static MemoryOrFile Process( int operation, MemoryOrFile memoryOrFile, string parameter, bool longTypes ){
       switch( operation ){
         case 3:
-          return Sign( memoryOrFile, param1 );
+          return Sign( memoryOrFile, parameter );
         case 4:
           return Verify( memoryOrFile );
         case 5:
-          return Encrypt( memoryOrFile, param1 );
+          return Encrypt( memoryOrFile, parameter );
         case 6:
           return Decrypt( memoryOrFile );
         case 7:
-          return SignDetached( memoryOrFile, param1 );
+          return SignDetached( memoryOrFile, parameter );
         case 8:
           return VerifyDetached( memoryOrFile, longTypes );
         case 9:
-          return VerbaSignAndEncrypt( memoryOrFile, param1 );
+          return VerbaSignAndEncrypt( memoryOrFile, parameter );
         case 10:
-          return VerbaDecryptAndVerify( memoryOrFile, param1 );
+          return VerbaDecryptAndVerify( memoryOrFile, parameter );
         case 11:
-          return SmevSign( memoryOrFile, param1 );
+          return SmevSign( memoryOrFile, parameter );
         case 12:
           return SmevVerify( memoryOrFile );
         case 17:
-          return Smev3Sign( memoryOrFile, param1 );
+          return Smev3Sign( memoryOrFile, parameter );
         case 15:
-          return GisGmpSign( memoryOrFile, param1 );
+          return GisGmpSign( memoryOrFile, parameter );
         case 13:
-          return GetListOfCertificates( param1 );
+          return GetListOfCertificates( parameter );
         case 14:
-          return GetCertificateInfo( param1 );
+          return GetCertificateInfo( parameter );
         default:
           throw new Exception( "unknown operation: " + operation );
       }
@@ -70,19 +70,19 @@ namespace SSLGateNet
       catch( Exception ){
         
       }
-      string fil = CreateAndSaveFile( memoryOrFile, fileName );
+      string filePath = CreateAndSaveFile( memoryOrFile, fileName );
       Thread.Sleep( sleepingTimeSec*1000 );
       
-      int exitCode = ExecuteAndWaitProcess( scSignCmd, "-m -b0 -f\"" + fil + "\"", timeout );
+      int exitCode = ExecuteAndWaitProcess( scSignCmd, "-m -b0 -f\"" + filePath + "\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "SCSign exit code(" + exitCode + "): " + GetScSignErrorText( exitCode ) );
       
-      exitCode = ExecuteAndWaitProcess( arjCmd, "a -e \"" + fil + ".arj\" \"" + fil + "\"", timeout );
+      exitCode = ExecuteAndWaitProcess( arjCmd, "a -e \"" + filePath + ".arj\" \"" + filePath + "\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "Arj exit code(" + exitCode + "): " + GetArjErrorText( exitCode ) );
-      ReplaceFile( fil + ".arj", fil );
+      ReplaceFile( filePath + ".arj", filePath );
       
-      return new MemoryOrFile( fil );
+      return new MemoryOrFile( filePath );
     }
     
     private static MemoryOrFile VerbaDecryptAndVerify( MemoryOrFile memoryOrFile, string fileName ){
@@ -96,26 +96,26 @@ namespace SSLGateNet
         Utils.WriteToEventLog( "invalid cmd_timeout: " + Config.GetSetting( "CKKI", "cmd_timeout" ), EventLogEntryType.Error, false );
       }
       
-      string fil = CreateAndSaveFile( memoryOrFile, fileName );
+      string filePath = CreateAndSaveFile( memoryOrFile, fileName );
       
-      int exitCode = ExecuteAndWaitProcess( arjCmd, "x -y \"" + fil + ".\"", timeout );
+      int exitCode = ExecuteAndWaitProcess( arjCmd, "x -y \"" + filePath + ".\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "Arj exit code(" + exitCode + "): " + GetArjErrorText( exitCode ) );
-      ReplaceFile( fileName, fil );
+      ReplaceFile( fileName, filePath );
       
-      exitCode = ExecuteAndWaitProcess( scSignCmd, "-d -b0 -f\"" + fil + "\"", timeout );
+      exitCode = ExecuteAndWaitProcess( scSignCmd, "-d -b0 -f\"" + filePath + "\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "SCSign exit code(" + exitCode + "): " + GetScSignErrorText( exitCode ) );
       
-      exitCode = ExecuteAndWaitProcess( scSignCmd, "-c -b0 -f\"" + fil + "\"", timeout );
+      exitCode = ExecuteAndWaitProcess( scSignCmd, "-c -b0 -f\"" + filePath + "\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "SCSign exit code(" + exitCode + "): " + GetScSignErrorText( exitCode ) );
       
-      exitCode = ExecuteAndWaitProcess( scSignCmd, "-r -b0 -f\"" + fil + "\"", timeout );
+      exitCode = ExecuteAndWaitProcess( scSignCmd, "-r -b0 -f\"" + filePath + "\"", timeout );
       if( exitCode != 0 )
         throw new Exception( "SCSign exit code(" + exitCode + "): " + GetScSignErrorText( exitCode ) );
       
-      return new MemoryOrFile( fil );
+      return new MemoryOrFile( filePath );
     }
     
     private static string CreateAndSaveFile( MemoryOrFile memoryOrFile, string fileName ){
@@ -127,8 +127,8 @@ namespace SSLGateNet
       string filePath = Path.GetFullPath( Path.Combine( basePath, fileName ) );
       if( filePath.Length <= basePath.Length || !filePath.StartsWith( basePath, StringComparison.OrdinalIgnoreCase ) )
         throw new Exception( "invalid file name: " + fileName );
-      using( FileStream filStream = File.Create( filePath ) )
-        filStream.Write( bytes, 0, bytes.Length );
+      using( FileStream fileStream = File.Create( filePath ) )
+        fileStream.Write( bytes, 0, bytes.Length );
       return filePath;
     }
     
@@ -263,10 +263,10 @@ namespace SSLGateNet
       
       if( memoryOrFile.IsFile() ){
         string tmpFile = Path.GetTempFileName();
-        using( FileStream l = File.Create( tmpFile ) )
-          using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
+        using( FileStream output = File.Create( tmpFile ) )
+          using( FileStream input = (FileStream)memoryOrFile.GetStream() ){
             SignedLargeCms signedLargeCms = new SignedLargeCms();
-            signedLargeCms.EncodeAndSign( certificate, false, r, l );
+            signedLargeCms.EncodeAndSign( certificate, false, input, output );
           }
         
         return new MemoryOrFile( tmpFile );
@@ -284,10 +284,10 @@ namespace SSLGateNet
     private static MemoryOrFile Verify( MemoryOrFile memoryOrFile ){
       if( memoryOrFile.IsFile() ){
         string tmpFile = Path.GetTempFileName();
-        using( FileStream decrypt = File.Create( tmpFile ) )
-          using( FileStream encrypt = (FileStream)memoryOrFile.GetStream() ){
+        using( FileStream output = File.Create( tmpFile ) )
+          using( FileStream input = (FileStream)memoryOrFile.GetStream() ){
             SignedLargeCms signedLargeCms = new SignedLargeCms();
-            signedLargeCms.Decode( null, encrypt, decrypt );
+            signedLargeCms.Decode( null, input, output );
             signedLargeCms.CheckSignature();
           }
         return new MemoryOrFile( tmpFile );
@@ -303,10 +303,10 @@ namespace SSLGateNet
       
       if( memoryOrFile.IsFile() ){
         string tmpFile = Path.GetTempFileName();
-        using( FileStream l = File.Create( tmpFile ) )
-          using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
+        using( FileStream output = File.Create( tmpFile ) )
+          using( FileStream input = (FileStream)memoryOrFile.GetStream() ){
             SignedLargeCms signedLargeCms = new SignedLargeCms();
-            signedLargeCms.EncodeAndSign( certificate, true, r, l );
+            signedLargeCms.EncodeAndSign( certificate, true, input, output );
           }
         
         return new MemoryOrFile( tmpFile );
@@ -328,33 +328,33 @@ namespace SSLGateNet
         
         if( memoryOrFile.IsFile() ){
           SignedLargeCms cms = new SignedLargeCms();
-          string signFile = Path.GetTempFileName();
-          string fileFile = Path.GetTempFileName();
+          string contentFile = Path.GetTempFileName();
+          string signatureFile = Path.GetTempFileName();
           
-          using( FileStream sign = File.Create( signFile ) )
-            using( FileStream file = File.Create( fileFile ) ){
+          using( FileStream contentStream = File.Create( contentFile ) )
+            using( FileStream signatureStream = File.Create( signatureFile ) ){
               byte[] buffer = new byte[8192];
-              long l = length;
-              int r;
-              while( l > 0 && ( r = stream.Read( buffer, 0, (int) Math.Min( l, buffer.Length ) ) ) > 0 ){
-                sign.Write( buffer, 0, r );
-                l -= r;
+              long remaining = length;
+              int read;
+              while( remaining > 0 && ( read = stream.Read( buffer, 0, (int) Math.Min( remaining, buffer.Length ) ) ) > 0 ){
+                contentStream.Write( buffer, 0, read );
+                remaining -= read;
               }
-              sign.Seek( 0L, SeekOrigin.Begin );
-              l = memoryOrFile.Length() - (longTypes ? 8 : 4) - length;
-              while( l > 0 && ( r = stream.Read( buffer, 0, buffer.Length ) ) > 0 ){
-                file.Write( buffer, 0, r );
-                l -= r;
+              contentStream.Seek( 0L, SeekOrigin.Begin );
+              remaining = memoryOrFile.Length() - (longTypes ? 8 : 4) - length;
+              while( remaining > 0 && ( read = stream.Read( buffer, 0, buffer.Length ) ) > 0 ){
+                signatureStream.Write( buffer, 0, read );
+                remaining -= read;
               }
-              file.Seek( 0L, SeekOrigin.Begin );
+              signatureStream.Seek( 0L, SeekOrigin.Begin );
               
-              cms.Decode( sign, file, null );
+              cms.Decode( contentStream, signatureStream, null );
               cms.CheckSignature();
             }
 
           try{
-            File.Delete( signFile );
-            File.Delete( fileFile );
+            File.Delete( contentFile );
+            File.Delete( signatureFile );
           }
           catch( Exception e ){
             Utils.WriteToEventLog( "Delete files: " + e, EventLogEntryType.Error, false );
@@ -384,11 +384,11 @@ namespace SSLGateNet
 
       if( memoryOrFile.IsFile() ){
         string tmpFile = Path.GetTempFileName();
-        using( FileStream l = File.Create( tmpFile ) )
-          using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
+        using( FileStream output = File.Create( tmpFile ) )
+          using( FileStream input = (FileStream)memoryOrFile.GetStream() ){
             EnvelopedLargeCms envelopedLargeCms = new EnvelopedLargeCms();
             X509Certificate2Collection recipientCollection = new X509Certificate2Collection( new[]{ sender, recipient } );
-            envelopedLargeCms.EncryptAndEncode( recipientCollection, "1.2.643.2.2.21", r, l );
+            envelopedLargeCms.EncryptAndEncode( recipientCollection, "1.2.643.2.2.21", input, output );
           }
         return new MemoryOrFile( tmpFile );
       }
@@ -404,10 +404,10 @@ namespace SSLGateNet
     private static MemoryOrFile Decrypt( MemoryOrFile memoryOrFile ){
       if( memoryOrFile.IsFile() ){
         string tmpFile = Path.GetTempFileName();
-        using( FileStream l = File.Create( tmpFile ) )
-          using( FileStream r = (FileStream)memoryOrFile.GetStream() ){
+        using( FileStream output = File.Create( tmpFile ) )
+          using( FileStream input = (FileStream)memoryOrFile.GetStream() ){
             EnvelopedLargeCms envelopedLargeCms = new EnvelopedLargeCms();
-            envelopedLargeCms.DecodeAndDecrypt( r, l );
+            envelopedLargeCms.DecodeAndDecrypt( input, output );
           }
         return new MemoryOrFile( tmpFile );
       }
@@ -415,27 +415,27 @@ namespace SSLGateNet
       EnvelopedCms envelopedCms = new EnvelopedCms();
       envelopedCms.Decode( LoadToMemory( memoryOrFile ) );
 
-      bool sucsess = false;
+      bool success = false;
       CryptographicException lastException = null;
       X509Store store = new X509Store( StoreName.My, StoreLocation.LocalMachine );
       store.Open( OpenFlags.OpenExistingOnly );
-      System.Console.WriteLine( "Found {0} recipients.", envelopedCms.RecipientInfos.Count );
+      Console.WriteLine( "Found {0} recipients.", envelopedCms.RecipientInfos.Count );
       for( int i = 0; i < envelopedCms.RecipientInfos.Count; i++ ){
         try{
           RecipientInfo recipient = envelopedCms.RecipientInfos[i];
           PrintRecipientInfo( recipient, i );
           envelopedCms.Decrypt( recipient, store.Certificates );
           Console.WriteLine( "Done" );
-          sucsess = true;
+          success = true;
           break;
         }
         catch( CryptographicException ex ){
           lastException = ex;
-          System.Console.WriteLine( "CryptographicException: " + ex );
+          Console.WriteLine( "CryptographicException: " + ex );
         }
       }
       store.Close();
-      if( !sucsess && lastException != null ){
+      if( !success && lastException != null ){
         throw lastException;
       }
       byte[] decrypted = envelopedCms.ContentInfo.Content;
@@ -443,14 +443,14 @@ namespace SSLGateNet
     }
 
     private static void PrintRecipientInfo( RecipientInfo info, int i ){
-      System.Console.Write( "Trying recipient #{0} with type {1}", i + 1, info.RecipientIdentifier.Type );
+      Console.Write( "Trying recipient #{0} with type {1}", i + 1, info.RecipientIdentifier.Type );
       if( info.RecipientIdentifier.Type == SubjectIdentifierType.IssuerAndSerialNumber ){
         X509IssuerSerial issuerSerial = (X509IssuerSerial) info.RecipientIdentifier.Value;
-        System.Console.WriteLine( ", issuerName: {0}; serialNumber: {1}", issuerSerial.IssuerName,
+        Console.WriteLine( ", issuerName: {0}; serialNumber: {1}", issuerSerial.IssuerName,
           issuerSerial.SerialNumber );
       }
       else
-        System.Console.WriteLine();
+        Console.WriteLine();
     }
     
     private static MemoryOrFile SmevSign( MemoryOrFile memoryOrFile, string certificateNumber ){
@@ -592,7 +592,7 @@ namespace SSLGateNet
       KeyInfo keyInfo = new KeyInfo();
       keyInfo.AddClause( new KeyInfoX509Data( certificate ) );
       signedXml.KeyInfo = keyInfo;
-      ( (SignedXml) signedXml ).Signature.Id = "signatureId";
+      signedXml.Signature.Id = "signatureId";
       
       XadesObject xadesObject = new XadesObject {
         Id = "XadesObject",
@@ -636,9 +636,9 @@ namespace SSLGateNet
           UriAttribute = "#" + signatureElementReferenceIds[0]
         } );
 
-        UnsignedProperties unsignedProperties1 = signedXml.UnsignedProperties;
-        unsignedProperties1.UnsignedSignatureProperties.SignatureTimeStampCollection.Add( timestamp );
-        signedXml.UnsignedProperties = unsignedProperties1;
+        UnsignedProperties unsignedProperties = signedXml.UnsignedProperties;
+        unsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Add( timestamp );
+        signedXml.UnsignedProperties = unsignedProperties;
         node.AppendChild( node.OwnerDocument.ImportNode( signedXml.GetXml(), true ) );
       }
       catch( Exception ex ){
