@@ -192,7 +192,7 @@ namespace SSLGateNet
                 while (true)
                 {
                     byte[] buf = new byte[4096];
-                    lastRecvTime = DateTime.Now.Ticks / 10000;
+                    lastRecvTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     int numRead = handler._sslStream.Read(buf, 0, buf.Length);
                     if (numRead == 0)
                     {
@@ -208,9 +208,9 @@ namespace SSLGateNet
                 {
                     bool consoleOnly = false;
                     Win32Exception we = e as Win32Exception ?? e.InnerException as Win32Exception;
-                    if (we?.ErrorCode == 10054)
+                    if (we?.ErrorCode == (int) SocketError.ConnectionReset)
                     {
-                        long recvTime = DateTime.Now.Ticks / 10000;
+                        long recvTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         if (lastRecvTime != 0)
                         {
                             long second = (recvTime - lastRecvTime) / 1000;
@@ -240,8 +240,8 @@ namespace SSLGateNet
             try
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection cli = string.IsNullOrEmpty(certNumber) ? new X509Certificate2Collection() : store.Certificates.Find(X509FindType.FindBySerialNumber, certNumber, true);
-                handler._sslStream.AuthenticateAsClient(connectHost, cli, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, false);
+                X509Certificate2Collection clientCertificates = string.IsNullOrEmpty(certNumber) ? new X509Certificate2Collection() : store.Certificates.Find(X509FindType.FindBySerialNumber, certNumber, true);
+                handler._sslStream.AuthenticateAsClient(connectHost, clientCertificates, SslProtocols.Tls12 | SslProtocols.Tls11 | SslProtocols.Tls, false);
             }
             finally
             {
@@ -370,14 +370,14 @@ namespace SSLGateNet
 
         private static void ProcessCrypto(Handler handler, DataInputStream input, int operation, bool longTypes)
         {
-            long tlen = longTypes ? input.ReadLong() : input.ReadInt();
-            if (tlen > MaxStringLength)
+            long parameterLength = longTypes ? input.ReadLong() : input.ReadInt();
+            if (parameterLength > MaxStringLength)
             {
-                throw new Exception("string is too long: " + tlen);
+                throw new Exception("string is too long: " + parameterLength);
             }
-            byte[] tbuf = new byte[tlen];
-            input.ReadFully(tbuf);
-            string thumbprint = Encoding.ASCII.GetString(tbuf);
+            byte[] parameterBytes = new byte[parameterLength];
+            input.ReadFully(parameterBytes);
+            string parameter = Encoding.ASCII.GetString(parameterBytes);
 
             long dataLength = longTypes ? input.ReadLong() : input.ReadInt();
             MemoryOrFile moDataIn;
@@ -408,7 +408,7 @@ namespace SSLGateNet
             MemoryOrFile output = null;
             try
             {
-                output = Crypto.Process(operation, moDataIn, thumbprint, longTypes);
+                output = Crypto.Process(operation, moDataIn, parameter, longTypes);
             }
             catch (Exception e)
             {
@@ -416,24 +416,24 @@ namespace SSLGateNet
                 error = e.Message;
             }
 
-            DataOutputStream tout = new DataOutputStream(handler._stream);
-            tout.WriteByte(1);
+            DataOutputStream outputStream = new DataOutputStream(handler._stream);
+            outputStream.WriteByte(1);
             if (error != null)
             {
                 byte[] bytes = Encoding.GetEncoding("windows-1251").GetBytes(error);
-                tout.WriteInt(bytes.Length);
-                tout.Write(bytes);
+                outputStream.WriteInt(bytes.Length);
+                outputStream.Write(bytes);
             }
             else
             {
-                tout.WriteInt(0);
+                outputStream.WriteInt(0);
                 if (longTypes)
                 {
-                    tout.WriteLong(output.Length());
+                    outputStream.WriteLong(output.Length());
                 }
                 else
                 {
-                    tout.WriteInt((int) output.Length());
+                    outputStream.WriteInt((int) output.Length());
                 }
                 using (Stream stream = output.GetStream())
                 {
@@ -445,7 +445,7 @@ namespace SSLGateNet
                         {
                             break;
                         }
-                        tout.Write(buf, 0, n);
+                        outputStream.Write(buf, 0, n);
                     }
                 }
             }
@@ -456,7 +456,7 @@ namespace SSLGateNet
 
         private static string GetErrorDescription(int errorCode, int proxyType)
         {
-            if (errorCode == 10061)
+            if (errorCode == (int) SocketError.ConnectionRefused)
             {
                 if (proxyType == 0)
                 {
